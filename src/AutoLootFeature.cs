@@ -54,7 +54,7 @@ internal sealed class AutoLootFeature : IKingFeature
     {
         if (player == null || string.IsNullOrEmpty(sharedName)) return;
         Vector3 center = player.transform.position;
-        List<ItemDrop> drops = AreaScan.GetGroundItems(center, _radius.Value);
+        List<ItemDrop> drops = new List<ItemDrop>(AreaScan.GetGroundItems(center, _radius.Value));
         for (int i = 0; i < drops.Count; i++)
         {
             ItemDrop drop = drops[i];

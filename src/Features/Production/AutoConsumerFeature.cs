@@ -73,7 +73,8 @@ namespace TorviRex.Features.Production
                 true,
                 "When true (default), cooking stations are included in auto-feed passes. When false, cooking stations are skipped. Local preference.");
 
-            harmony.PatchAll(typeof(Patches));
+            foreach (var patch in AccessTools.InnerTypes(typeof(Patches)))
+                harmony.PatchAll(patch);
 
             GameObject go = new GameObject("TorviRex_AutoConsumer");
             UnityEngine.Object.DontDestroyOnLoad(go);
@@ -169,7 +170,7 @@ namespace TorviRex.Features.Production
                 // are off, and the loop applies each toggle per machine.
                 if (Smelters.Value || Kilns.Value)
                 {
-                    List<Smelter> got = AreaScan.GetSmelters(pos, range);
+                    List<Smelter> got = new List<Smelter>(AreaScan.GetSmelters(pos, range));
                     for (int i = 0; i < got.Count; i++)
                     {
                         Smelter s = got[i];
@@ -188,7 +189,7 @@ namespace TorviRex.Features.Production
 
                 if (Fermenters.Value)
                 {
-                    List<Fermenter> got = AreaScan.GetFermenters(pos, range);
+                    List<Fermenter> got = new List<Fermenter>(AreaScan.GetFermenters(pos, range));
                     for (int i = 0; i < got.Count; i++)
                     {
                         TryFeedFermenter(got[i]);
@@ -197,7 +198,7 @@ namespace TorviRex.Features.Production
 
                 if (CookingStations.Value)
                 {
-                    List<CookingStation> got = AreaScan.GetCookingStations(pos, range);
+                    List<CookingStation> got = new List<CookingStation>(AreaScan.GetCookingStations(pos, range));
                     for (int i = 0; i < got.Count; i++)
                     {
                         TryFeedCookingStation(got[i]);

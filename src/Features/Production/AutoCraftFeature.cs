@@ -30,7 +30,8 @@ namespace TorviRex.Features.Production
                 20f,
                 "Legacy unused setting kept for cfg compatibility. Craft materials always come from the master-chest pool and ignore this radius. Default is 20. Changing it has no gameplay effect.");
 
-            harmony.PatchAll(typeof(Patches));
+            foreach (var patch in AccessTools.InnerTypes(typeof(Patches)))
+                harmony.PatchAll(patch);
         }
 
         /// <summary>

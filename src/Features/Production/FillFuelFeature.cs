@@ -85,7 +85,7 @@ namespace TorviRex.Features.Production
             {
                 Vector3 pos = player.transform.position;
                 float range = PlayerScanRadius();
-                List<Fireplace> found = AreaScan.GetFireplaces(pos, range);
+                List<Fireplace> found = new List<Fireplace>(AreaScan.GetFireplaces(pos, range));
                 for (int i = 0; i < found.Count; i++)
                 {
                     TryFill(found[i]);

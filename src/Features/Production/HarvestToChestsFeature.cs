@@ -38,7 +38,8 @@ namespace TorviRex.Features.Production
                 true,
                 "When true (default), honey or sap deposits only into master chests that already hold that item. When false, any master chest with free space can receive the harvest. If no chest accepts the yield, vanilla ground drops still occur. Local preference; matching settings keep storage behavior consistent across clients.");
 
-            harmony.PatchAll(typeof(Patches));
+            foreach (var patch in AccessTools.InnerTypes(typeof(Patches)))
+                harmony.PatchAll(patch);
             // Touches the entry so the legacy binding stays in the cfg file. It has no effect on
             // behaviour.
             _ = Radius; // legacy cfg; harvest ignores radius

@@ -25,7 +25,8 @@ namespace TorviRex.Features.Production
             Radius = config.Bind(ConfigSection, "Radius", 20f,
                 "Legacy unused setting kept for cfg compatibility. Repair materials always come from the master-chest pool and ignore this radius. Default is 20. Changing it has no gameplay effect.");
 
-            harmony.PatchAll(typeof(Patches));
+            foreach (var patch in AccessTools.InnerTypes(typeof(Patches)))
+                harmony.PatchAll(patch);
         }
 
         private static bool IsActive(Player player)
