@@ -190,12 +190,14 @@ internal sealed class ChestHoverFeature : IKingFeature
             int itemCount = inventory != null ? inventory.NrOfItems() : 0;
 
             // The item-slot count is used as a cheap change test; changes in stack size alone keep
-            // the old list until the container or maxLines changes.
+            // the old list until the container or maxLines changes, while the master flag is read
+            // again.
             if (__instance == _cachedContainer &&
                 maxLines == _cachedMaxLines &&
                 itemCount == _cachedItemCount)
             {
                 _cacheUntilUnscaled = now + 0.35f;
+                _cachedIsMaster = MasterChests.IsMaster(__instance);
                 AppendCached(ref __result);
                 return;
             }

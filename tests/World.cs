@@ -29,7 +29,7 @@ internal static class World
         DefaultConfig = File.ReadAllText(Plugin.Config.ConfigFilePath);
     }
 
-    public static Player Player => Player.m_localPlayer;
+    public static Player LocalPlayer => Player.m_localPlayer;
 
     /// <summary>
     /// Default settings, an empty scene with the game's singletons and a local player at the
@@ -100,10 +100,18 @@ internal static class World
         return go.AddComponent<T>();
     }
 
-    /// <summary>A chest holding the given stacks, marked master unless told otherwise.</summary>
-    public static Container Chest(float x, float z, bool master, params (ItemDrop item, int amount)[] contents)
+    /// <summary>A chest of 8 slots holding the given stacks; a master chest if told so.</summary>
+    public static Container Chest(float x, float z, bool master, params (ItemDrop item, int amount)[] contents) =>
+        Chest(x, z, master, 8, contents);
+
+    /// <summary>A chest of the given number of slots, in one row.</summary>
+    public static Container Chest(float x, float z, bool master, int slots, params (ItemDrop item, int amount)[] contents)
     {
-        var chest = Spawn<Container>(x, z);
+        var prefab = Engine.Prefab("Chest");
+        prefab.AddComponent<ZNetView>();
+        prefab.AddComponent<Container>().m_width = slots;
+        prefab.GetComponent<Container>().m_height = 1;
+        var chest = Object.Instantiate(prefab, new Vector3(x, 0f, z), Quaternion.identity).GetComponent<Container>();
         chest.m_nview.GetZDO().Set("TorviRex_Master", master);
         foreach (var (item, amount) in contents)
             Give(chest.GetInventory(), item, amount);
