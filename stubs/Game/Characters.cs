@@ -65,7 +65,7 @@ public class Humanoid : Character
 
 public class Player : Humanoid
 {
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild, IsKnown }
 
     public static Player m_localPlayer;
 

@@ -133,7 +133,7 @@ public class Fermenter : MonoBehaviour
         public int m_producedItems = 4;
     }
 
-    public enum Status { Empty, Fermenting, Exposed, Ready }
+    public enum Status { Empty, Fermenting, Ready }
 
     public string m_name = "Fermenter";
     public float m_fermentationDuration = 2400f;
@@ -190,10 +190,9 @@ public class CookingStation : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public float m_cookTime = 10f;
     }
 
-    public enum Status { NotDone, Done, Burnt }
+    public enum Status { NotDone, Done }
 
     public string m_name = "Cooking station";
     public Transform[] m_slots = new Transform[4];

@@ -13,11 +13,9 @@ namespace UnityEngine
         F7,
         F8,
         LeftAlt,
-        LeftControl,
-        LeftShift,
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Time
     {

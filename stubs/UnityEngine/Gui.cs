@@ -11,7 +11,7 @@ namespace UnityEngine
 
     public enum TextAnchor { MiddleLeft = 3, MiddleRight = 5 }
 
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Clip }
 
     public class Texture : Object
     {

@@ -29,14 +29,10 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => default;
-
         public static float Distance(Vector3 a, Vector3 b) =>
             (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
-
-        public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
 
         public override string ToString() => $"({x}, {y}, {z})";
     }
