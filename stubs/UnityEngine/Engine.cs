@@ -56,6 +56,7 @@ namespace UnityEngine
         /// <summary>Label, button and field texts drawn by OnGUI in the last frame, in order.</summary>
         public static readonly List<string> Drawn = new();
 
+        internal static int FrameCount;
         internal static string ClickText;
         internal static int ClickIndex;
         internal static int TypeField = -1;
@@ -67,6 +68,7 @@ namespace UnityEngine
         /// <summary>One frame: time moves, then Update, due coroutines and OnGUI run on every live behaviour.</summary>
         public static void Frame(float seconds = FrameSeconds)
         {
+            FrameCount++;
             Time.deltaTime = Time.unscaledDeltaTime = seconds;
             Time.time += seconds;
             Time.unscaledTime += seconds;
@@ -76,7 +78,7 @@ namespace UnityEngine
             {
                 foreach (var coroutine in behaviour.Coroutines.ToArray())
                 {
-                    if (!behaviour._destroyed && Time.time >= coroutine.ResumeAt)
+                    if (!behaviour._destroyed && Time.time >= coroutine.ResumeAt && coroutine.SteppedFrame < FrameCount)
                         behaviour.Step(coroutine);
                 }
             }

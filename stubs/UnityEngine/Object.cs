@@ -243,6 +243,7 @@ namespace UnityEngine
     {
         internal IEnumerator Routine;
         internal float ResumeAt;
+        internal int SteppedFrame;
     }
 
     public sealed class WaitForSeconds
@@ -278,6 +279,7 @@ namespace UnityEngine
             }
 
             var wait = coroutine.Routine.Current as WaitForSeconds;
+            coroutine.SteppedFrame = Engine.FrameCount;
             coroutine.ResumeAt = Time.time + (wait?.Seconds ?? 0f);
         }
 
