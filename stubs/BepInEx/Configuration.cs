@@ -144,21 +144,23 @@ namespace BepInEx.Configuration
     /// <summary>A main key and modifiers, written "Main + Modifier".</summary>
     public struct KeyboardShortcut
     {
+        private readonly KeyCode[] _modifiers;
+
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
             MainKey = mainKey;
-            Modifiers = modifiers ?? Array.Empty<KeyCode>();
+            _modifiers = modifiers;
         }
 
         public KeyCode MainKey { get; }
-        public IEnumerable<KeyCode> Modifiers { get; }
+        public IEnumerable<KeyCode> Modifiers => _modifiers ?? Array.Empty<KeyCode>();
 
         /// <summary>True in the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() =>
-            MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && (Modifiers ?? Array.Empty<KeyCode>()).All(Input.GetKey);
+            MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
         public override string ToString() =>
-            string.Join(" + ", new[] { MainKey }.Concat(Modifiers ?? Array.Empty<KeyCode>()));
+            string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
 
         public static KeyboardShortcut Deserialize(string text)
         {
