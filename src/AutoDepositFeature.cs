@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -301,9 +302,17 @@ internal sealed class AutoDepositFeature : IKingFeature
     {
         private static void Postfix(ItemDrop __instance)
         {
-            // Deposits as soon as a drop spawns, before the periodic scan reaches it; this runs
-            // for every ItemDrop, not only those near the player.
-            TryDepositDrop(__instance);
+            // A drop that spawns ready is deposited one frame later, once its spawner has set its
+            // real stack and marked a player's own drop, and before the periodic scan reaches it;
+            // this runs for every ItemDrop, not only those near the player.
+            if (NetAccess.IsReady(NetAccess.GetView(__instance)))
+                __instance.StartCoroutine(DepositNextFrame(__instance));
+        }
+
+        private static IEnumerator DepositNextFrame(ItemDrop drop)
+        {
+            yield return null;
+            TryDepositDrop(drop);
         }
     }
 }

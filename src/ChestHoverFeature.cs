@@ -189,15 +189,16 @@ internal sealed class ChestHoverFeature : IKingFeature
             Inventory inventory = __instance.GetInventory();
             int itemCount = inventory != null ? inventory.NrOfItems() : 0;
 
-            // The item-slot count is used as a cheap change test; changes in stack size alone keep
-            // the old list until the container or maxLines changes, while the master flag is read
-            // again.
+            // The item-slot count is used as a cheap change test; while it holds, the cache is
+            // renewed with the master flag and the list read again, so changes in stack size
+            // alone show too.
             if (__instance == _cachedContainer &&
                 maxLines == _cachedMaxLines &&
                 itemCount == _cachedItemCount)
             {
                 _cacheUntilUnscaled = now + 0.35f;
                 _cachedIsMaster = MasterChests.IsMaster(__instance);
+                _cachedListSuffix = inventory != null && itemCount > 0 ? BuildListSuffix(inventory, maxLines) : string.Empty;
                 AppendCached(ref __result);
                 return;
             }

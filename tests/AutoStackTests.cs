@@ -17,6 +17,9 @@ public class AutoStackTests
         var other = Chest(-30f, 0f, true);
         Give(LocalPlayer.GetInventory(), wood, 30);
         Give(LocalPlayer.GetInventory(), stone, 10);
+        var axe = Item("Axe", 1);
+        Give(LocalPlayer.GetInventory(), axe, 1);
+        LocalPlayer.GetInventory().GetAllItems()[2].m_equipped = true;
 
         Engine.Press(KeyCode.F8);
         Assert.Equal((35, 0), (Count(chest.GetInventory(), wood), Count(LocalPlayer.GetInventory(), wood)));
@@ -27,6 +30,7 @@ public class AutoStackTests
         Set("AutoStack", "OnlyExistingStacks", "false");
         Engine.Press(KeyCode.F8);
         Assert.Equal(0, Count(LocalPlayer.GetInventory(), stone));
+        Assert.Equal(1, Count(LocalPlayer.GetInventory(), axe));
         Assert.Equal(10, Count(chest.GetInventory(), stone) + Count(other.GetInventory(), stone));
     }
 

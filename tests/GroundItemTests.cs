@@ -16,9 +16,11 @@ public class GroundItemTests
         var near = Drop(wood, 10, 11f, 0f);
         var alsoNear = Drop(wood, 4, 0f, -11.5f);
         var far = Drop(wood, 7, 13f, 0f);
+        // Loot spawns ready and gets its stack after, as a spawner sets it; it goes in whole.
+        Object.Instantiate(wood.gameObject, new Vector3(30f, 0f, 0f), Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = 20;
 
         Engine.Run(1f);
-        Assert.Equal(19, Count(chest.GetInventory(), wood));
+        Assert.Equal(39, Count(chest.GetInventory(), wood));
         Assert.True(near == null && alsoNear == null);
         Assert.True(far != null);
     }

@@ -166,7 +166,8 @@ internal static class InventoryOps
         var stacks = new List<ItemDrop.ItemData>(playerInv.GetAllItems());
         foreach (var stack in stacks)
         {
-            if (stack?.m_shared == null || stack.m_stack <= 0)
+            // Equipped gear stays on the player.
+            if (stack?.m_shared == null || stack.m_stack <= 0 || stack.m_equipped)
                 continue;
 
             var remaining = stack.m_stack;

@@ -25,6 +25,7 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
+        public bool m_equipped;
         public float m_durability = 100f;
         public GameObject m_dropPrefab;
 
