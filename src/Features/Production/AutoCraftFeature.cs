@@ -89,7 +89,7 @@ namespace TorviRex.Features.Production
                     }
 
                     // Count inventory + master chests so the UI turns "yes" when the pool holds the materials.
-                    System.Collections.Generic.IList<global::Container> chests = ProductionChestPull.GetChestsAround(__instance, Radius.Value);
+                    var chests = ProductionChestPull.GetChestsAround(__instance, Radius.Value);
                     if (ProductionChestPull.HasRequirements(__instance, piece.m_resources, qualityLevel, amount, chests))
                     {
                         __result = true;
@@ -119,7 +119,7 @@ namespace TorviRex.Features.Production
 
                     int qualityLevel = GetCraftQuality(__instance);
                     int multiplier = GetCraftAmount(__instance);
-                    System.Collections.Generic.IList<global::Container> chests = ProductionChestPull.GetChestsAround(player, Radius.Value);
+                    var chests = ProductionChestPull.GetChestsAround(player, Radius.Value);
 
                     // On failure the vanilla craft is cancelled. Pulls that already went through
                     // stay in the inventory.

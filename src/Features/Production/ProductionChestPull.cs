@@ -13,7 +13,7 @@ namespace TorviRex.Features.Production
         /// <summary>
         /// Always returns the whole master-chest pool. Player and radius are ignored.
         /// </summary>
-        public static System.Collections.Generic.IList<global::Container> GetChestsAround(Player player, float radius)
+        public static IList<Container> GetChestsAround(Player player, float radius)
         {
             return MasterChests.GetAll();
         }
@@ -21,7 +21,7 @@ namespace TorviRex.Features.Production
         /// <summary>
         /// Inventory plus pool count by shared item name. A null player or an empty name gives 0.
         /// </summary>
-        public static int CountAvailable(Player player, string itemName, System.Collections.Generic.IList<global::Container> chests)
+        public static int CountAvailable(Player player, string itemName, IList<Container> chests)
         {
             if (player == null || string.IsNullOrEmpty(itemName))
             {
@@ -34,7 +34,7 @@ namespace TorviRex.Features.Production
             return total;
         }
 
-        public static bool HasRequirements(Player player, Piece.Requirement[] requirements, int qualityLevel, int multiplier, System.Collections.Generic.IList<global::Container> chests)
+        public static bool HasRequirements(Player player, Piece.Requirement[] requirements, int qualityLevel, int multiplier, IList<Container> chests)
         {
             if (player == null || requirements == null)
             {
@@ -82,7 +82,7 @@ namespace TorviRex.Features.Production
             int qualityLevel,
             int itemQuality,
             int multiplier,
-            System.Collections.Generic.IList<global::Container> chests)
+            IList<Container> chests)
         {
             if (player == null || requirements == null)
             {
@@ -169,7 +169,7 @@ namespace TorviRex.Features.Production
         /// <summary>
         /// Best-effort return to the chests. Each missing prefab or database entry skips silently.
         /// </summary>
-        private static void TryRefundToChests(System.Collections.Generic.IList<global::Container> chests, Pull pull)
+        private static void TryRefundToChests(IList<Container> chests, Pull pull)
         {
             if (chests == null || pull == null || pull.Amount <= 0 || ObjectDB.instance == null)
             {
