@@ -373,8 +373,8 @@ namespace TorviRex
                 // still toggles the fire instead of refilling it.
                 if (__instance.m_canTurnOff && !hold && !alt)
                 {
-                    ZNetView nview0 = __instance.m_nview;
-                    if (NetAccess.IsReady(nview0) && nview0.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > 0f)
+                    ZNetView nview = __instance.m_nview;
+                    if (NetAccess.IsReady(nview) && nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > 0f)
                     {
                         return true;
                     }

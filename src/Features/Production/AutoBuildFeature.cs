@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using TorviRex;
 using UnityEngine;
 
 namespace TorviRex.Features.Production;
