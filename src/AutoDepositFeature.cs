@@ -34,7 +34,7 @@ internal sealed class AutoDepositFeature : IKingFeature
     public void Init(ConfigFile config, Harmony harmony)
     {
         _featureEnabled = config.Bind(
-            "Features",
+            FeatureToggles.Section,
             "AutoDeposit",
             true,
             "When on (default), ground item drops near you are automatically moved into the master-chest pool. " +

@@ -30,7 +30,7 @@ internal sealed class AutoLootFeature : IKingFeature
     public void Init(ConfigFile config, Harmony harmony)
     {
         _featureEnabled = config.Bind(
-            "Features", "AutoLoot", true,
+            FeatureToggles.Section, "AutoLoot", true,
             "When on (default), after you successfully pick up a ground item, matching nearby ground drops are also picked up into your inventory in one go. When off, you only get the single item you targeted. " +
             "What you see: piles of the same loot vacuum into you after one pickup. Local player only — does not pull from chests. Other clients do not need this toggle for your loot; removed drops still sync normally for everyone.");
         _radius = config.Bind(

@@ -21,7 +21,7 @@ internal sealed class AutoStackFeature : IKingFeature
     public void Init(ConfigFile config, HarmonyLib.Harmony harmony)
     {
         _featureEnabled = config.Bind(
-            "Features",
+            FeatureToggles.Section,
             "AutoStack",
             true,
             "When on (default), a hotkey moves matching stacks from your inventory into the shared master-chest pool. " +

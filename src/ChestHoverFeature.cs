@@ -28,7 +28,7 @@ internal sealed class ChestHoverFeature : IKingFeature
     public void Init(ConfigFile config, Harmony harmony)
     {
         _featureEnabled = config.Bind(
-            "Features",
+            FeatureToggles.Section,
             "ChestHover",
             true,
             "When on (default), looking at a chest appends a short read-only list of its contents to the hover text so you can glance without opening it. " +

@@ -20,7 +20,7 @@ namespace TorviRex
         public void Init(ConfigFile config, Harmony harmony)
         {
             _featureEnabled = config.Bind(
-                "Features",
+                FeatureToggles.Section,
                 "ChestSearch",
                 true,
                 "Enable chest search UI and pull-from-chest hotkey.");

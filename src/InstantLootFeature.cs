@@ -58,7 +58,7 @@ internal sealed class InstantLootFeature : IKingFeature
     public void Init(ConfigFile config, Harmony harmony)
     {
         _featureEnabled = config.Bind(
-            "Features", Section, true,
+            FeatureToggles.Section, Section, true,
             "When on (default), creature loot spawns almost immediately on death instead of waiting through the full death animation, and you can tune ragdoll lifetime, auto-pickup delay/range, and a stacked pickup notification feed. When off, death loot and pickup messages behave like vanilla. " +
             "What you see: bodies drop loot quickly and may vanish sooner; loot can auto-vacuum from farther away. Multiplayer: loot spawn and ragdoll destroy run only on the ragdoll owner so peers do not duplicate drops. " +
             "Timing and UI settings are per-client and do not need to match for sync safety the way StackSize does.");

@@ -22,7 +22,7 @@ internal static class MasterChests
     public static void Bind(ConfigFile config)
     {
         FeatureEnabled = config.Bind(
-            section: "Features",
+            section: FeatureToggles.Section,
             key: "MasterChest",
             defaultValue: true,
             description:

@@ -20,7 +20,7 @@ internal sealed class AutoBuildFeature : IKingFeature
     public void Init(ConfigFile config, Harmony harmony)
     {
         FeatureEnabled = config.Bind(
-            "Features",
+            FeatureToggles.Section,
             ConfigSection,
             true,
             "When on (default), placing build pieces can pull missing materials from the master-chest pool into your inventory before placement, so hammer pieces that need mats in master storage still place. When off, building uses only your inventory (vanilla). Requires Features.MasterChest. What you see: pieces place when mats exist in master chests; those stacks leave the chests. Other players see chest contents update after sync.");

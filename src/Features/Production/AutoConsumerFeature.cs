@@ -37,7 +37,7 @@ namespace TorviRex.Features.Production
         public void Init(ConfigFile config, Harmony harmony)
         {
             FeatureEnabled = config.Bind(
-                "Features",
+                FeatureToggles.Section,
                 ConfigSection,
                 false,
                 "When on, smelters, kilns, fermenters, and cooking stations near you automatically pull ore, wood, mead bases, or food from the master-chest pool on a timer. Default is false (opt-in) so bases do not start consuming stocks until you enable it. When off, machines stay manual. Requires Features.MasterChest. Materials come from master chests only. " +

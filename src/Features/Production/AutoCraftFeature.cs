@@ -20,7 +20,7 @@ namespace TorviRex.Features.Production
         public void Init(ConfigFile config, Harmony harmony)
         {
             FeatureEnabled = config.Bind(
-                "Features",
+                FeatureToggles.Section,
                 ConfigSection,
                 true,
                 "When on (default), crafting at a station can pull missing ingredients from the master-chest pool into your inventory before the craft runs, so recipes light up and complete when mats are in master storage. When off, crafting uses only your inventory (vanilla). Requires Features.MasterChest. What you see: crafts succeed when materials exist in master chests; those stacks leave the chests. Station-level upgrades stay inventory-only. Other players see chest contents update after sync.");

@@ -24,7 +24,7 @@ namespace TorviRex.Features.Production
         public void Init(ConfigFile config, Harmony harmony)
         {
             FeatureEnabled = config.Bind(
-                "Features",
+                FeatureToggles.Section,
                 ConfigSection,
                 true,
                 "When on (default), nearby fireplaces, braziers, and hearths automatically take wood or coal from the master-chest pool so fires stay lit without you opening chests. When off, you fuel them manually. Requires Features.MasterChest and marked master chests. Fuel is not taken from your inventory. In multiplayer, only the fireplace owner feeds; chest removes sync so everyone sees fuel leave storage.");

@@ -23,7 +23,7 @@ namespace TorviRex.Features.Production
         public void Init(ConfigFile config, Harmony harmony)
         {
             FeatureEnabled = config.Bind(
-                "Features",
+                FeatureToggles.Section,
                 ConfigSection,
                 true,
                 "When on (default), harvesting a beehive or sap collector deposits honey or sap straight into the master-chest pool instead of spawning piles on the ground (when a master chest can take the yield). When off, harvest behaves like vanilla and drops items on the ground. Requires Features.MasterChest and marked master chests. What you see: honey/sap appear in master storage and the station empties without ground drops. Other players see the chest contents update once synced.");
