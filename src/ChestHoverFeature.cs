@@ -19,7 +19,6 @@ internal sealed class ChestHoverFeature : IKingFeature
     private static Container _cachedContainer;
     private static bool _cachedIsMaster;
     private static string _cachedListSuffix = string.Empty;
-    private static int _cachedItemCount = -1;
     private static int _cachedMaxLines = -1;
     private static float _cacheUntilUnscaled;
 
@@ -189,23 +188,10 @@ internal sealed class ChestHoverFeature : IKingFeature
             Inventory inventory = __instance.GetInventory();
             int itemCount = inventory != null ? inventory.NrOfItems() : 0;
 
-            // The item-slot count is used as a cheap change test; while it holds, the cache is
-            // renewed with the master flag and the list read again, so changes in stack size
-            // alone show too.
-            if (__instance == _cachedContainer &&
-                maxLines == _cachedMaxLines &&
-                itemCount == _cachedItemCount)
-            {
-                _cacheUntilUnscaled = now + 0.35f;
-                _cachedIsMaster = MasterChests.IsMaster(__instance);
-                _cachedListSuffix = inventory != null && itemCount > 0 ? BuildListSuffix(inventory, maxLines) : string.Empty;
-                AppendCached(ref __result);
-                return;
-            }
-
+            // Once the cache has run out, the list is always read again, so a change in stack size
+            // alone shows too.
             _cachedContainer = __instance;
             _cachedMaxLines = maxLines;
-            _cachedItemCount = itemCount;
             _cachedIsMaster = MasterChests.IsMaster(__instance);
             _cachedListSuffix = inventory != null && itemCount > 0
                 ? BuildListSuffix(inventory, maxLines)
